@@ -507,7 +507,7 @@ namespace CustomerFWU2Point5
                             // If the gap crosses a page end, the current page is written, whole
                             // 0xFF pages are written for every full 512-byte page skipped, and the
                             // remainder becomes the new offset. Example: offset 500 and a gap of
-                            // 1100 gives 1 full filler page and offset 76.
+                            // 600 gives 1 full filler page and offset 76.
                             if (offset + distanceFromNext >= 512)
                             {
                                 writer.Write(pageData);
