@@ -24,7 +24,7 @@ namespace CustomerFWU2Point5
         {
             // Only the exact culture name zh-CN gets Chinese text. Every other culture, including
             // other Chinese variants, gets English.
-            get { return System.Threading.Thread.CurrentThread.CurrentUICulture.Name == "zh-CN"; }
+            get { return Thread.CurrentThread.CurrentUICulture.Name == "zh-CN"; }
         }
 
         private static string MsgReplaceFail
