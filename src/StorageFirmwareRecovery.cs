@@ -174,10 +174,9 @@ namespace CustomerFWU2Point5
                 ? DefaultFirmwareFileNames
                 : new[] { targetFileName };
 
-            DriveInfo[] drives = DriveInfo.GetDrives();
             // Drives are scanned in the order GetDrives returns them. The first candidate drive
             // with a match is used, even if several devices are connected.
-            foreach (DriveInfo drive in drives)
+            foreach (DriveInfo drive in DriveInfo.GetDrives())
             {
                 if (!IsCandidateDrive(drive, volumeLabel, includeFixedDrives))
                 {
@@ -258,14 +257,12 @@ namespace CustomerFWU2Point5
         {
             try
             {
-                string[] directFiles = Directory.GetFiles(rootPath, fileName, SearchOption.TopDirectoryOnly);
-                foreach (string file in directFiles)
+                foreach (string file in Directory.GetFiles(rootPath, fileName, SearchOption.TopDirectoryOnly))
                 {
                     return file;
                 }
 
-                string[] directories = Directory.GetDirectories(rootPath);
-                foreach (string directory in directories)
+                foreach (string directory in Directory.GetDirectories(rootPath))
                 {
                     string foundPath = FindFile(directory, fileName);
                     if (!string.IsNullOrEmpty(foundPath))
